@@ -1,7 +1,7 @@
 /*
  * Probes SQL Server instances for product databases and the latest release recorded in each.
  * GetSQLList splits a server list and calls GetDBList once per name with SQL authentication. It
- * keeps the names whose result lacks the text "Error -". GetDBList opens one connection to find
+ * keeps the names whose result does not start with "Error (". GetDBList opens one connection to find
  * matching databases by the logical name of their primary file, then opens a connection per
  * database to read its newest release. BuildConnectionString builds every connection string from
  * the same server and credentials.
@@ -27,7 +27,7 @@ namespace GarsaVio
             {
                 // Passing "1" selects SQL authentication with the given user and password.
                 string strXX = GetDBList(g, SQLUser, SQLPassword, "1");
-                if (!strXX.Contains("Error -"))
+                if (!strXX.StartsWith("Error ("))
                 {
                     // Prepending reverses the order: "A,B" becomes "B,A," and then "B,A" once the
                     // trailing comma is cut.
