@@ -21,7 +21,7 @@ namespace GarsaVio
         {
             
             // Adjacent separators yield empty entries, which are passed on like any other name.
-            string[] SQLServer = SQLList.Split(new char[] { ' ', ',', '.', ':', '\t' });
+            string[] SQLServer = SQLList.Split(new char[] { ' ', ',', '\t' });
             string strOut = "";
             foreach (string g in SQLServer)
             {
@@ -56,8 +56,7 @@ namespace GarsaVio
             }
             catch (Exception ex) 
             {
-                // A timed-out first attempt is retried once; only a failure of that retry returns
-                // an error here.
+                // A timed-out first attempt is retried once; any other failure returns an error.
                 if (ex.Message.Contains("Timeout "))
                 {
                     try
@@ -67,6 +66,7 @@ namespace GarsaVio
                         return "Error (Open) - " + ex2.Message;
                     }
                 }
+                else return "Error (Open) - " + ex.Message;
             }
             SqlCommand mycom = new SqlCommand();
             try
@@ -90,6 +90,7 @@ namespace GarsaVio
             }
             catch (Exception ex)
             {
+                mycon.Close();
                 return "Error (Execute Reader) - " + ex.Message;
             }
 
@@ -111,13 +112,13 @@ namespace GarsaVio
                     {
                         // Setting the initial catalog makes the unqualified AA_Release refer to
                         // the table in that database.
-                        SqlConnection SQLCon2 = new SqlConnection(BuildConnectionString(SQLServer, SQLUser, SQLPassword, SQLTrustedY.Equals("True"), sDB[i]));
+                        using SqlConnection SQLCon2 = new SqlConnection(BuildConnectionString(SQLServer, SQLUser, SQLPassword, SQLTrustedY.Equals("True"), sDB[i]));
                         SQLCon2.Open();
                         SqlCommand SQLCom2 = new SqlCommand();
                         SQLCom2.Connection = SQLCon2;
                         SQLCom2.CommandType = System.Data.CommandType.Text;
                         SQLCom2.CommandText = "SELECT TOP 1 Release FROM AA_Release ORDER BY Date_Updated DESC";
-                        SqlDataReader SQLDR2 = SQLCom2.ExecuteReader();
+                        using SqlDataReader SQLDR2 = SQLCom2.ExecuteReader();
                         while (SQLDR2.Read())
                         {
                             // Each row adds name;release|, for example DB1;5.1| then DB2;5.2|.

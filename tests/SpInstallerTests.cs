@@ -24,18 +24,21 @@ public class SpInstallerTests
     {
         Assert.Equal("LOCALHOST,localhost", Installer.GetSQLList("localhost nosuchhost LOCALHOST", "sa", Password));
         Assert.Equal("", Installer.GetSQLList("localhost", "sa", "wrong"));
+        Assert.Equal("127.0.0.1", Installer.GetSQLList("127.0.0.1", "sa", Password));
     }
 
     [Fact]
     public void GetDBListGivesNewestReleaseOfEachProductDatabase()
     {
+        // More calls than the connection pool holds (100).
+        for (int i = 0; i < 100; i++) Installer.GetDBList("localhost", "sa", Password, "1");
         Assert.Equal("CallDir;5.2|Phones;3.0", Installer.GetDBList("localhost", "sa", Password, "1"));
     }
 
     [Fact]
     public void GetDBListErrors()
     {
-        Assert.StartsWith("Error (Execute Reader) - ", Installer.GetDBList("localhost", "sa", "wrong", "1"));
+        Assert.StartsWith("Error (Open) - ", Installer.GetDBList("localhost", "sa", "wrong", "1"));
         string noRelease = Server(14331, "INSERT INTO sysdatabases VALUES (5, 'Empty'); INSERT INTO sysaltfiles VALUES (5, 1, 'ADV2_Empty');", "Empty");
         Assert.StartsWith("Error (SQL Server) - ", Installer.GetDBList(noRelease, "sa", Password, "1"));
         Assert.Equal("", Installer.GetDBList(Server(14332, ""), "sa", Password, "1"));
