@@ -21,17 +21,17 @@ namespace GarsaVio
         {
             
             // Adjacent separators yield empty entries, which are passed on like any other name.
-            string[] SQLServer = SQLList.Split(new char[] { ' ', ',', '\t' });
+            string[] SQLServers = SQLList.Split(new char[] { ' ', ',', '\t' });
             string strOut = "";
-            foreach (string g in SQLServer)
+            foreach (string strServer in SQLServers)
             {
                 // Passing "1" selects SQL authentication with the given user and password.
-                string strXX = GetDBList(g, SQLUser, SQLPassword, "1");
-                if (!strXX.StartsWith("Error ("))
+                string strResult = GetDBList(strServer, SQLUser, SQLPassword, "1");
+                if (!strResult.StartsWith("Error ("))
                 {
                     // Prepending reverses the order: "A,B" becomes "B,A," and then "B,A" once the
                     // trailing comma is cut.
-                    strOut = g + "," + strOut;
+                    strOut = strServer + "," + strOut;
                 }
             }
            if (strOut.EndsWith(",")){
@@ -107,7 +107,7 @@ namespace GarsaVio
             {
                 try
                 {
-                    string SQLStuff = "";
+                    string SQLReleases = "";
                     for (int i = 0; i < DBCount; i++)
                     {
                         // Setting the initial catalog makes the unqualified AA_Release refer to
@@ -122,12 +122,12 @@ namespace GarsaVio
                         while (SQLDR2.Read())
                         {
                             // Each row adds name;release|, for example DB1;5.1| then DB2;5.2|.
-                            SQLStuff = SQLStuff + sDB[i] + ";" + SQLDR2.GetString(0) + "|";
+                            SQLReleases = SQLReleases + sDB[i] + ";" + SQLDR2.GetString(0) + "|";
                         }
                     }
                     // Drops the final '|', giving DB1;5.1|DB2;5.2. If no database yielded a row,
                     // the length is -1, Substring throws, and the catch returns its error text.
-                    return SQLStuff.Substring(0, SQLStuff.Length - 1);
+                    return SQLReleases.Substring(0, SQLReleases.Length - 1);
                 }
                 catch (Exception ex)
                 {
